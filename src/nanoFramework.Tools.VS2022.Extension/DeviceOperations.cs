@@ -786,7 +786,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
         /// </summary>
         public static bool IsNetworkDevice(NanoDeviceBase device)
         {
-            return device is not null && device.Transport == TransportType.Network;
+            return device is not null && device.Transport == TransportType.TcpIp;
         }
 
         /// <summary>

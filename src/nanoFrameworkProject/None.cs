@@ -505,7 +505,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension {
                 global::System.IO.Stream stream = null;
                 global::System.Reflection.Assembly thisAssembly = global::System.Reflection.Assembly.GetExecutingAssembly();
                 try {
-                    stream = thisAssembly.GetManifestResourceStream("XamlRuleToCode:none.xaml");
+                    stream = thisAssembly.GetManifestResourceStream("XamlRuleToCode:None.xaml");
                     global::System.Collections.Generic.IEnumerator<object> schemaObjects = ((global::Microsoft.Build.Framework.XamlTypes.IProjectSchemaNode)(global::System.Xaml.XamlServices.Load(stream))).GetSchemaObjects(typeof(global::Microsoft.Build.Framework.XamlTypes.Rule)).GetEnumerator();
                     while (((rule == null) 
                                 && schemaObjects.MoveNext())) {

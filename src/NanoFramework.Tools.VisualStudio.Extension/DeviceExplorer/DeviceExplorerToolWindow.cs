@@ -11,7 +11,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
     /// Hosts the Device Explorer tool window.
     /// </summary>
     [VisualStudioContribution]
-    internal sealed class DeviceExplorerToolWindow : ToolWindow
+    internal sealed class DeviceExplorerToolWindow : Microsoft.VisualStudio.Extensibility.ToolWindows.ToolWindow
     {
         private static readonly Guid SolutionExplorerGuid =
             new Guid("3ae79031-e1bc-11d0-8f78-00a0c9110057");

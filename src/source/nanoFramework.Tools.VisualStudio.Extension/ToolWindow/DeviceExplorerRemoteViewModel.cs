@@ -113,7 +113,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
             RebootMcubootCommand = new AsyncCommand(
                 (parameter, cancellationToken) =>
                 {
-                    return DeviceOperations.RebootAsync(RebootOptions.Mcuboot);
+                    return DeviceOperations.RebootAsync(RebootOptions.BooterToMcuboot);
                 });
 
             RescanCommand = new AsyncCommand(
@@ -733,7 +733,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
             RebootClrCommand.CanExecute = DeviceOperations.CanReboot(RebootOptions.ClrOnly);
             RebootNanoBooterCommand.CanExecute = DeviceOperations.CanReboot(RebootOptions.EnterNanoBooter);
             RebootBootloaderCommand.CanExecute = DeviceOperations.CanReboot(RebootOptions.EnterProprietaryBooter);
-            RebootMcubootCommand.CanExecute = DeviceOperations.CanReboot(RebootOptions.Mcuboot);
+            RebootMcubootCommand.CanExecute = DeviceOperations.CanReboot(RebootOptions.BooterToMcuboot);
             RebootOptionsAvailable = RebootClrCommand.CanExecute
                 || RebootNanoBooterCommand.CanExecute
                 || RebootBootloaderCommand.CanExecute
