@@ -20,7 +20,6 @@ namespace Microsoft.VisualStudio.Shell.StandIn
         private readonly List<WindowFrame> _frames = new List<WindowFrame>();
         private readonly Dictionary<Guid, OutputPane> _panes = new Dictionary<Guid, OutputPane>();
         private object[] _selection = new object[0];
-        private bool _propertiesShown;
         private uint _lastProgressCookie;
         private bool _animating;
 
@@ -132,10 +131,8 @@ namespace Microsoft.VisualStudio.Shell.StandIn
                 _selection = pSC.SelectedObjects?.Cast<object>().ToArray() ?? new object[0];
             }
 
-            if (_propertiesShown)
-            {
-                ShowProperties();
-            }
+            // the Properties window is open, as in the default layout of Visual Studio
+            ShowProperties();
 
             return VSConstants.S_OK;
         }
@@ -145,7 +142,6 @@ namespace Microsoft.VisualStudio.Shell.StandIn
         /// <summary>Shows the Properties window: the selected object's properties by category.</summary>
         private void ShowProperties()
         {
-            _propertiesShown = true;
             object[] selection;
             lock (_frames)
             {

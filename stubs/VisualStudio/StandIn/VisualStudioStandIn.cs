@@ -93,10 +93,18 @@ namespace Microsoft.VisualStudio.Shell.StandIn
         /// <summary>
         /// Loads an extension assembly: its packages (by [Guid]), its Extension entry point (which must ask for
         /// in-process hosting) and its [VisualStudioContribution] commands, whose %key% display names are read from
-        /// .vsextension/string-resources.json beside the assembly.
+        /// .vsextension/string-resources.json beside the assembly. Loading it again does nothing.
         /// </summary>
         public static void LoadExtension(Assembly extension)
         {
+            lock (s_lock)
+            {
+                if (s_extensions.Contains(extension))
+                {
+                    return;
+                }
+            }
+
             Type[] types = LoadableTypes(extension).ToArray();
             Type entry = types.FirstOrDefault(Is<Extension>);
             if (entry != null && ((Extension)Activator.CreateInstance(entry, true)).ExtensionConfiguration?.RequiresInProcessHosting != true)
@@ -503,7 +511,7 @@ namespace Microsoft.VisualStudio.Shell.StandIn
                 return displayName;
             }
 
-            string file = Path.Combine(Path.GetDirectoryName(extension.Location), ".vsextension", "string-resources.json");
+            string file = Path.Combine(Path.GetDirectoryName(new Uri(extension.CodeBase).LocalPath), ".vsextension", "string-resources.json");
             const string String = @"""(?:[^""\\]|\\.)*""";
             const string Pair = @"(?<k>" + String + @")\s*:\s*(?<v>" + String + @")\s*";
             Match json = Regex.Match(File.ReadAllText(file), @"^\s*\{\s*(?:" + Pair + @"(?:,\s*" + Pair + @")*)?\}\s*$");
