@@ -49,6 +49,11 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Tests
   <device port='nanodevice.local:31337' transport='TcpIp' target='ESP32_S3' platform='ESP32' token='s3cret-token'/>
 </devices>";
 
+        /// <summary>
+        /// Gets the telemetry items sent by the extension, received on this machine.
+        /// </summary>
+        internal static readonly TelemetryReceiver Telemetry = new TelemetryReceiver();
+
         private static readonly StringWriter s_out = new StringWriter();
         private static DeviceExplorerRemoteViewModel s_explorer;
 
@@ -59,6 +64,13 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Tests
             Environment.SetEnvironmentVariable("NANOFRAMEWORK_DEVICES", Path.Combine(Folder, "devices.xml"));
             Environment.SetEnvironmentVariable("VS_STANDIN_SETTINGS", Path.Combine(Folder, "settings.xml"));
             Environment.SetEnvironmentVariable("NANOCLR_STANDIN_DIR", Path.Combine(Folder, "nanoclr"));
+            if (Directory.Exists(TelemetrySetup.NanoFrameworkDirectory) && TelemetrySetup.NanoFrameworkDirectory.StartsWith("/tmp/nanoFramework-vs-tests-home/"))
+            {
+                // a new home for each run (tests.runsettings)
+                Directory.Delete(TelemetrySetup.NanoFrameworkDirectory, true);
+            }
+
+            Environment.SetEnvironmentVariable("NANOFRAMEWORK_TELEMETRY_CONNECTION_STRING", Telemetry.ConnectionString);
             VisualStudioStandIn.Out = s_out;
             VisualStudioStandIn.LoadExtension(typeof(DeviceOperations).Assembly);
         }
