@@ -43,6 +43,10 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Tests
     <wifi id='1' ssid='HomeNetwork' password='home-pass-1' authentication='WPA2' encryption='WPA2' options='Enable AutoConnect'/>
     <wifi id='2' ssid='Workshop' password='workshop-22' authentication='WPA2' encryption='WPA2' options='Enable'/>
   </device>
+  <device port='COM17' target='ESP32_REV0' platform='ESP32' configStorage='4096' maxWifiProfiles='1'>
+    <network interface='Wireless80211' mode='DHCP' mac='24:0A:C4:16:00:02'/>
+    <wifi id='1' ssid='Lab' password='lab-password' authentication='WPA2' encryption='WPA2' options='Enable AutoConnect'/>
+  </device>
   <device port='COM18' target='ESP32_C3' platform='ESP32' running='MCUboot' mcubootVersion='2.1.0' capabilities='SoftReboot'>
     <image index='0' slot='0' version='1.12.0.61' flags='Active Confirmed'/>
   </device>
@@ -134,8 +138,10 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Tests
         internal static async Task IdleAsync()
         {
             Stopwatch idle = Stopwatch.StartNew();
+            Stopwatch waited = Stopwatch.StartNew();
             while (idle.ElapsedMilliseconds < 300)
             {
+                Assert.True(waited.ElapsedMilliseconds < 60000, "A device operation didn't end.");
                 await Task.Delay(20);
                 if (DeviceOperations.IsBusy || DeviceOperations.IsVirtualDeviceBusy)
                 {
