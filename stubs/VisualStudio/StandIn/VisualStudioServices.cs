@@ -126,13 +126,18 @@ namespace Microsoft.VisualStudio.Shell.StandIn
 
         public int OnSelectChange(ISelectionContainer pSC)
         {
+            bool wasEmpty;
             lock (_frames)
             {
+                wasEmpty = _selection.Length == 0;
                 _selection = pSC.SelectedObjects?.Cast<object>().ToArray() ?? new object[0];
             }
 
-            // the Properties window is open, as in the default layout of Visual Studio
-            ShowProperties();
+            // the Properties window is open, as in the default layout of Visual Studio; an empty one stays as it is
+            if (!wasEmpty || _selection.Length > 0)
+            {
+                ShowProperties();
+            }
 
             return VSConstants.S_OK;
         }
