@@ -59,6 +59,9 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Tests
         internal static readonly TelemetryReceiver Telemetry = new TelemetryReceiver();
 
         private static readonly StringWriter s_out = new StringWriter();
+
+        // its writes lock the writer itself, as reading does
+        private static readonly TextWriter s_synchronizedOut = TextWriter.Synchronized(s_out);
         private static DeviceExplorerRemoteViewModel s_explorer;
 
         static Ide()
@@ -75,7 +78,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Tests
             }
 
             Environment.SetEnvironmentVariable("NANOFRAMEWORK_TELEMETRY_CONNECTION_STRING", Telemetry.ConnectionString);
-            VisualStudioStandIn.Out = s_out;
+            VisualStudioStandIn.Out = s_synchronizedOut;
             VisualStudioStandIn.LoadExtension(typeof(DeviceOperations).Assembly);
         }
 
@@ -86,7 +89,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Tests
         {
             get
             {
-                lock (s_out)
+                lock (s_synchronizedOut)
                 {
                     return s_out.ToString();
                 }

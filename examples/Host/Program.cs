@@ -18,7 +18,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Host
     /// </summary>
     internal static class Program
     {
-        private const string Usage = "Lines: run <Command> | show | set <path> <value|@path> | exec <path> [argument] | answer <index>|dismiss | infobar <index>|close | options <Page> | apply | close | open <project file> | quit";
+        private const string Usage = "Lines: run <Command> | show | set <path> <value|@path> | exec <path> [argument|@path] | answer <index>|dismiss | infobar <index>|close | options <Page> | apply | close | open <project file> | quit";
         private const int LongestWaitMilliseconds = 60000;
         private static readonly Regex s_segment = new Regex(@"^(\w+)(?:\[(\d+)\])?$");
         private static Assembly s_extension;
@@ -94,7 +94,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Host
                     break;
                 case "exec":
                     return Resolve(Top().DataContext, pathAndValue[0]) is AsyncCommand command
-                        ? command.ExecuteAsync(value, CancellationToken.None)
+                        ? command.ExecuteAsync(value?.StartsWith("@", StringComparison.Ordinal) == true ? Resolve(Top().DataContext, value.Substring(1)) : value, CancellationToken.None)
                         : throw new ArgumentException($"{pathAndValue[0]} isn't a command.");
                 case "answer":
                     StandInPrompt prompt = VisualStudioStandIn.Prompt ?? throw new InvalidOperationException("No prompt is open.");

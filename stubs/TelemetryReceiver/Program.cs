@@ -51,9 +51,9 @@ namespace nanoFramework.Tools.TelemetryReceiver
                 }
                 catch (Exception ex)
                 {
+                    // the sender may have gone away: no answer then
                     Console.WriteLine("Failed to read a request: " + ex.Message);
-                    context.Response.StatusCode = 400;
-                    context.Response.Close();
+                    context.Response.Abort();
                 }
             }
         }

@@ -94,11 +94,6 @@ namespace Microsoft.VisualStudio.ProjectSystem
     public interface IProjectItem
     {
         /// <summary>
-        /// Gets the item type.
-        /// </summary>
-        string ItemType { get; }
-
-        /// <summary>
         /// Gets the evaluated include of the item.
         /// </summary>
         string EvaluatedInclude { get; }
@@ -127,12 +122,6 @@ namespace Microsoft.VisualStudio.ProjectSystem
         /// </summary>
         /// <returns>A task completing once loaded.</returns>
         Task LoadAsync();
-
-        /// <summary>
-        /// Called when the project is unloaded.
-        /// </summary>
-        /// <returns>A task completing once unloaded.</returns>
-        Task UnloadAsync();
     }
 
     /// <summary>

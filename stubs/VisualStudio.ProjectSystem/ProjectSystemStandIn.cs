@@ -283,7 +283,9 @@ namespace Microsoft.VisualStudio.ProjectSystem.StandIn
                 EvaluatedInclude = include;
             }
 
-            /// <inheritdoc/>
+            /// <summary>
+            /// Gets the item type.
+            /// </summary>
             public string ItemType { get; }
 
             /// <inheritdoc/>

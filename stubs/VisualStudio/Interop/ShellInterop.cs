@@ -178,9 +178,6 @@ namespace Microsoft.VisualStudio.Shell.Interop
     {
         /// <summary>Writes text, from any thread.</summary>
         int OutputStringThreadSafe(string pszOutputString);
-
-        /// <summary>Brings the pane to the front.</summary>
-        int Activate();
     }
 
     /// <summary>The status bar.</summary>

@@ -17,8 +17,6 @@ namespace Microsoft.VisualStudio.Shell
     /// <summary>A container of services created on demand.</summary>
     public interface IAsyncServiceContainer
     {
-        /// <summary>Adds a service; <paramref name="promote"/> offers it to the whole of Visual Studio.</summary>
-        void AddService(Type serviceType, AsyncServiceCreatorCallback callback, bool promote);
     }
 
     /// <summary>Progress of a package initialization.</summary>
@@ -73,7 +71,7 @@ namespace Microsoft.VisualStudio.Shell
         /// <summary>Gets the JoinableTaskFactory of the package.</summary>
         public JoinableTaskFactory JoinableTaskFactory => ThreadHelper.JoinableTaskFactory;
 
-        /// <inheritdoc/>
+        /// <summary>Adds a service; <paramref name="promote"/> offers it to the whole of Visual Studio.</summary>
         public void AddService(Type serviceType, AsyncServiceCreatorCallback callback, bool promote)
         {
             AsyncLazy<object> service = new AsyncLazy<object>(() => callback(this, CancellationToken.None, serviceType), JoinableTaskFactory);

@@ -60,15 +60,6 @@ namespace Microsoft.VisualStudio.Settings
             }
         }
 
-        /// <summary>Tells whether the collection has the property.</summary>
-        public bool PropertyExists(string collectionPath, string propertyName)
-        {
-            lock (_root)
-            {
-                return Property(collectionPath, propertyName) != null;
-            }
-        }
-
         /// <summary>Reads a boolean, or the default when there is none.</summary>
         public bool GetBoolean(string collectionPath, string propertyName, bool defaultValue)
         {

@@ -260,8 +260,6 @@ namespace Microsoft.VisualStudio.Shell.StandIn
                 VisualStudioStandIn.Write(_prefix, text);
                 return VSConstants.S_OK;
             }
-
-            public int Activate() => VSConstants.S_OK;
         }
     }
 }

@@ -66,18 +66,6 @@ namespace Microsoft.VisualStudio.Shell.StandIn
             }
         }
 
-        /// <summary>Gets the loaded packages.</summary>
-        public static IReadOnlyList<Package> Packages
-        {
-            get
-            {
-                lock (s_lock)
-                {
-                    return s_packages.Values.Where(p => p.Status == TaskStatus.RanToCompletion).Select(p => p.Result).ToList();
-                }
-            }
-        }
-
         /// <summary>Gets the open tool windows, dialogs and options pages, the top one last.</summary>
         public static IReadOnlyList<StandInWindow> Windows => OpenItems<StandInWindow>();
 

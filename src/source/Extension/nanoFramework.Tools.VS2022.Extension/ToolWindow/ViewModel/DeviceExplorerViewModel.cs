@@ -153,6 +153,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension.ToolWindow.ViewModel
                     }
 
                     _enumerationCompleted = true;
+                    MessageCentre.StopDeviceSearch();
                     WeakReferenceMessenger.Default.Send(new Messages.NanoDeviceEnumerationCompletedMessage());
                 }
             }).Task.Forget();
