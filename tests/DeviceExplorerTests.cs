@@ -43,8 +43,10 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Tests
             DeviceExplorerRemoteViewModel explorer = await Ide.ExplorerAsync();
             string devicesFile = Path.Combine(Ide.Folder, "devices.xml");
 
+            explorer.ShowInternalErrors = true;
             explorer.DeviceWatchersDisabled = true;
             await VisualStudioStandIn.WaitForAsync(() => Ide.Output.Contains("Device Watchers are DISABLED") ? explorer : null);
+            explorer.ShowInternalErrors = false;
             File.WriteAllText(devicesFile, File.ReadAllText(devicesFile).Replace("</devices>", "<device port='COM20' target='ESP32_REV0' platform='ESP32'/></devices>"));
             await Task.Delay(1500);
 
@@ -52,11 +54,26 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Tests
             Assert.False(explorer.RescanCommand.CanExecute);
             Assert.DoesNotContain(explorer.Devices, d => d.Device.ConnectionId == "COM20");
             Assert.True(NanoSettings.DeviceWatchersDisabled);
+            Assert.Contains("[Output .NET nanoFramework Extension] Stopping device watchers", Ide.Output);
 
             await Ide.RunAsync(explorer.EnableDeviceWatchersCommand);
             await VisualStudioStandIn.WaitForAsync(() => explorer.Devices.FirstOrDefault(d => d.Device.ConnectionId == "COM20"));
             Assert.False(explorer.ShowInfoBar);
             Assert.False(NanoSettings.DeviceWatchersDisabled);
+        }
+
+        [Fact]
+        public async Task RescanCommandSearchesTheDevicesAgain()
+        {
+            DeviceExplorerRemoteViewModel explorer = await Ide.ExplorerAsync();
+
+            int start = Ide.Output.Length;
+            await explorer.RescanCommand.ExecuteAsync(null, default);
+
+            // the search animation stops with the enumeration
+            await VisualStudioStandIn.WaitForAsync(() => Ide.Output.Substring(start).Contains("[Status bar] (animation off)") ? explorer : null);
+            await VisualStudioStandIn.WaitForAsync(() => explorer.RescanCommand.CanExecute ? explorer : null);
+            Assert.False(explorer.ShowProgress);
         }
 
         [Fact]
