@@ -69,6 +69,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Tests
             await configuration.AddProfileCommand.ExecuteAsync(null, default);
             Assert.Equal("The SSID is required.", configuration.SelectedProfile.SsidError);
             Assert.False(configuration.SaveCommand.CanExecute);
+            Assert.False(configuration.DeleteProfileCommand.CanExecute);
             configuration.SelectedProfile.Ssid = "Second";
             configuration.SelectedProfile.Password = "second-password";
             await SaveAsync(configuration);

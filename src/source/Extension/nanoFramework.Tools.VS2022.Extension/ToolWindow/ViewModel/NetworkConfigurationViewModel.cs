@@ -601,7 +601,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension.ToolWindow.ViewModel
             SaveCommand.CanExecute = profilesValid && NetworkError == null;
             AddProfileCommand.CanExecute = profilesValid;
             DuplicateProfileCommand.CanExecute = profilesValid && _selectedProfile != null;
-            DeleteProfileCommand.CanExecute = !_isSaving && _selectedProfile != null;
+            DeleteProfileCommand.CanExecute = profilesValid && _selectedProfile != null;
 
             RaiseNotifyPropertyChangedEvent(nameof(NetworkError));
             RaiseNotifyPropertyChangedEvent(nameof(IsStaticAddress));
