@@ -20,6 +20,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Tests
             Assert.Equal("Serial device", explorer.Devices.Single(d => d.Device.ConnectionId == "COM10").Kind);
             Assert.Equal("Network device", explorer.Devices.Single(d => d.Device.ConnectionId == "nanodevice.local:31337").Kind);
             Assert.Equal("MCUboot device", explorer.Devices.Single(d => d.Device.ConnectionId == "COM18").Kind);
+            Assert.Contains("Booter: MCUboot", explorer.Devices.Single(d => d.Device.ConnectionId == "COM18").ToolTip);
             Assert.Contains("Platform: ESP32", explorer.Devices.Single(d => d.Device.ConnectionId == "COM10").ToolTip);
         }
 
@@ -89,6 +90,16 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Tests
             Assert.Equal("COM1;COM2", NanoSettings.PortExclusionList);
             Assert.Contains("COM1;COM2", File.ReadAllText(Path.Combine(Ide.Folder, "settings.xml")));
             NanoSettings.PortExclusionList = string.Empty;
+
+            // the page stops the device watchers, and the tool window follows
+            int start = Ide.Output.Length;
+            ((NanoOptionsPageGeneral)page.DataContext).DeviceWatchersDisabled = true;
+            page.Apply();
+            Assert.Contains("Device Watchers are DISABLED", Ide.Output.Substring(start));
+            Assert.True(explorer.ShowInfoBar);
+
+            await Ide.RunAsync(explorer.EnableDeviceWatchersCommand);
+            await VisualStudioStandIn.WaitForAsync(() => !NanoSettings.DeviceWatchersDisabled && explorer.RescanCommand.CanExecute ? explorer : null);
         }
 
         [Fact]

@@ -1206,7 +1206,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
             var types = new List<string>();
             if (device.HasNanoBooter) types.Add("nanoBooter");
             if (device.HasProprietaryBooter) types.Add("proprietary bootloader");
-            if (device.HasMCUboot) types.Add("MCUboot");
+            if (device.HasMCUboot || device.IsMcubootSmp) types.Add("MCUboot");
 
             return types.Count > 0 ? string.Join(", ", types) : "none";
         }

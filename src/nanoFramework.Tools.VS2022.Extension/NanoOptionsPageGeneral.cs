@@ -94,6 +94,13 @@ namespace nanoFramework.Tools.VisualStudio.Extension
 
             foreach (PropertyInfo property in GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
             {
+                if (property.Name == nameof(DeviceWatchersDisabled))
+                {
+                    // the watchers stop and start with the setting
+                    DeviceOperations.SetDeviceWatchersDisabled(DeviceWatchersDisabled);
+                    continue;
+                }
+
                 typeof(NanoSettings).GetProperty(property.Name).SetValue(null, property.GetValue(this));
             }
 

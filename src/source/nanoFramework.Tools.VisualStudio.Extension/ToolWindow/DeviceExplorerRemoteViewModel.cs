@@ -710,6 +710,15 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                 RaiseNotifyPropertyChangedEvent(nameof(VirtualDeviceEnabled));
                 UpdateCommandStates();
             }
+            else if (e.PropertyName == nameof(NanoSettings.DeviceWatchersDisabled))
+            {
+                // the options page changes it too
+                _deviceWatchersDisabled = NanoSettings.DeviceWatchersDisabled;
+                RaiseNotifyPropertyChangedEvent(nameof(DeviceWatchersDisabled));
+                RaiseNotifyPropertyChangedEvent(nameof(DeviceWatchersEnabled));
+                UpdateInfoBar();
+                UpdateCommandStates();
+            }
         }
 
         private void UpdateCommandStates()
