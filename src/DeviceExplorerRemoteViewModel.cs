@@ -980,7 +980,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
             // load the package so it creates the device explorer view-model
             if (await AsyncServiceProvider.GlobalProvider.GetServiceAsync(typeof(SVsShell)) is IVsShell7 shell)
             {
-                Guid packageGuid = new Guid("1b4aea27-9d6e-46a4-9868-f2d9a052c821");
+                Guid packageGuid = new Guid(NanoFrameworkPackage.PackageGuidString);
                 await shell.LoadPackageAsync(ref packageGuid);
             }
         }

@@ -118,9 +118,9 @@ namespace nanoFramework.Tools.VisualStudio.Extension
 
             return rebootOption switch
             {
-                RebootOptions.EnterNanoBooter => IsNetworkDevice(device) ? false : device.HasNanoBooter,
-                RebootOptions.EnterProprietaryBooter => IsNetworkDevice(device) ? false : device.HasProprietaryBooter,
-                RebootOptions.BooterToMcuboot => IsNetworkDevice(device) ? false : device.HasMCUboot,
+                RebootOptions.EnterNanoBooter => !IsNetworkDevice(device) && device.HasNanoBooter,
+                RebootOptions.EnterProprietaryBooter => !IsNetworkDevice(device) && device.HasProprietaryBooter,
+                RebootOptions.BooterToMcuboot => !IsNetworkDevice(device) && device.HasMCUboot,
                 RebootOptions.ClrOnly => device.DebugEngine?.IsConnectedTonanoCLR ?? false,
                 _ => true,
             };
@@ -515,7 +515,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
             var profilesToAdd = configuration.WifiProfilesToAdd;
 
             var saved = new NetworkConfigSavedCounts { WifiProfiles = configuration.WifiProfiles.Count };
-            string errorType = null;
+            string failedStep = null;
             string message = null;
             ConfigurationOperationError error = ConfigurationOperationError.None;
 
@@ -536,7 +536,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                     if (!deleteResult.Success)
                     {
                         error = deleteResult.Error;
-                        errorType = "wireless_delete";
+                        failedStep = "wireless_delete";
                         message = "The Wi-Fi profile in slot " + profile.SlotText + " (" + profile.Title + ") wasn't deleted: " +
                             DescribeError(deleteResult.Error);
                         return message;
@@ -554,7 +554,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                     if (!networkResult.Success)
                     {
                         error = networkResult.Error;
-                        errorType = "network";
+                        failedStep = "network";
                         message = "The network configuration wasn't saved: " + DescribeError(networkResult.Error);
                         return message;
                     }
@@ -577,7 +577,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                     if (!saveResult.Success)
                     {
                         error = saveResult.Error;
-                        errorType = "wireless";
+                        failedStep = "wireless";
                         message = "The Wi-Fi profile in slot " + profile.SlotText + " (" + profile.Title + ") wasn't saved: " +
                             DescribeError(saveResult.Error);
                         return message;
@@ -597,7 +597,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                     if (!addResult.Success)
                     {
                         error = addResult.Error;
-                        errorType = "wireless_add";
+                        failedStep = "wireless_add";
                         message = "The Wi-Fi profile " + profile.Title + " wasn't added: " + DescribeError(addResult.Error);
                         return message;
                     }
@@ -619,7 +619,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                     if (!rootCaResult.Success && rootCaResult.Error != ConfigurationOperationError.BlockNotFound)
                     {
                         error = rootCaResult.Error;
-                        errorType = "rootCa";
+                        failedStep = "rootCa";
                         message = "The Root CA wasn't saved: " + DescribeError(rootCaResult.Error);
                         return message;
                     }
@@ -638,7 +638,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                     if (!certificateResult.Success && certificateResult.Error != ConfigurationOperationError.BlockNotFound)
                     {
                         error = certificateResult.Error;
-                        errorType = "deviceCertificate";
+                        failedStep = "deviceCertificate";
                         message = "The device certificate wasn't saved: " + DescribeError(certificateResult.Error);
                         return message;
                     }
@@ -651,7 +651,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
             }
             catch (Exception ex)
             {
-                errorType ??= "exception";
+                failedStep ??= "exception";
                 message = "Error saving the network configuration: " + ex.Message;
                 ExtensionTelemetry.TrackException(ex, "deviceexplorer.networkconfig.save");
                 return message;
@@ -665,7 +665,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
 
                 MessageCentre.StopProgressMessage();
 
-                TrackNetworkConfigSaved(networkConfiguration, errorType, error, saved);
+                TrackNetworkConfigSaved(networkConfiguration, failedStep, error, saved);
             }
         }
 

@@ -321,16 +321,16 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                     return;
                 }
 
-                object frameView = GetFrameView(propertiesFrame);
-                object treeView = GetFrameView(deviceExplorerFrame);
-                if (frameView == null || treeView == null)
+                object propertiesView = GetFrameView(propertiesFrame);
+                object deviceExplorerView = GetFrameView(deviceExplorerFrame);
+                if (propertiesView == null || deviceExplorerView == null)
                 {
                     return;
                 }
 
                 // Only if both windows share the same parent.
-                PropertyInfo parentProperty = frameView.GetType().GetProperty("Parent");
-                if (!Equals(parentProperty?.GetValue(frameView), parentProperty?.GetValue(treeView)))
+                PropertyInfo parentProperty = propertiesView.GetType().GetProperty("Parent");
+                if (!Equals(parentProperty?.GetValue(propertiesView), parentProperty?.GetValue(deviceExplorerView)))
                 {
                     return;
                 }
@@ -339,7 +339,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                 // hierarchy of the frame view.
                 Type dockOperations = null;
                 Type dockDirection = null;
-                for (Type type = frameView.GetType(); type != null && dockOperations == null; type = type.BaseType)
+                for (Type type = propertiesView.GetType(); type != null && dockOperations == null; type = type.BaseType)
                 {
                     dockOperations = type.Assembly.GetType(
                         "Microsoft.VisualStudio.PlatformUI.Shell.DockOperations");
@@ -360,7 +360,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                 }
 
                 // Dock the Properties window at the bottom of the Device Explorer.
-                dock.Invoke(null, new object[] { treeView, frameView, Enum.Parse(dockDirection, "Bottom") });
+                dock.Invoke(null, new object[] { deviceExplorerView, propertiesView, Enum.Parse(dockDirection, "Bottom") });
                 propertiesFrame.ShowNoActivate();
             }
             catch (Exception ex)
@@ -404,8 +404,8 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                 return null;
             }
 
-            IVsWindowFrame[] frame = new IVsWindowFrame[1] { null };
-            while (enumerator.Next(1, frame, out uint fetched) == VSConstants.S_OK)
+            IVsWindowFrame[] frames = new IVsWindowFrame[1];
+            while (enumerator.Next(1, frames, out uint fetched) == VSConstants.S_OK)
             {
                 if (fetched != 1)
                 {
@@ -413,15 +413,15 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                 }
 
                 // Only the frame with the default caption that isn't the legacy Device Explorer is taken.
-                if (frame[0].GetProperty((int)__VSFPROPID.VSFPROPID_Caption, out object caption) != VSConstants.S_OK ||
+                if (frames[0].GetProperty((int)__VSFPROPID.VSFPROPID_Caption, out object caption) != VSConstants.S_OK ||
                     (caption as string != DeviceExplorerCaption ||
-                    (frame[0].GetGuidProperty((int)__VSFPROPID.VSFPROPID_GuidPersistenceSlot, out Guid slot) == VSConstants.S_OK &&
+                    (frames[0].GetGuidProperty((int)__VSFPROPID.VSFPROPID_GuidPersistenceSlot, out Guid slot) == VSConstants.S_OK &&
                      slot == s_legacyDeviceExplorerGuid)))
                 {
                     continue;
                 }
 
-                return frame[0];
+                return frames[0];
             }
 
             return null;

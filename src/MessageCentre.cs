@@ -1,4 +1,5 @@
 using System;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Threading;
@@ -123,7 +124,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
             {
                 if (Package.GetGlobalService(typeof(SVsOutputWindow)) is IVsOutputWindow outputWindow)
                 {
-                    if (outputWindow.GetPane(ref paneGuid, out IVsOutputWindowPane pane) != 0 || pane == null)
+                    if (outputWindow.GetPane(ref paneGuid, out IVsOutputWindowPane pane) != VSConstants.S_OK || pane == null)
                     {
                         outputWindow.CreatePane(ref paneGuid, title, 1, 0);
                         outputWindow.GetPane(ref paneGuid, out pane);
