@@ -481,16 +481,16 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                 try
                 {
                     var assembly = Assembly.GetExecutingAssembly();
-                    xaml = assembly.GetManifestResourceStream("XamlRuleToCode:" + "EmbeddedResource" + ".xaml");
-                    var ruleNodes = System.Xaml.XamlServices.Load(xaml) as IProjectSchemaNode;
-                    foreach (var value in ruleNodes.GetSchemaObjects(typeof(Rule)))
+                    xaml = assembly.GetManifestResourceStream("XamlRuleToCode:EmbeddedResource.xaml");
+                    var schemaNode = System.Xaml.XamlServices.Load(xaml) as IProjectSchemaNode;
+                    foreach (var value in schemaNode.GetSchemaObjects(typeof(Rule)))
                     {
                         if (deserializedFallbackRule != null)
                             break;
-                        var node = value as Rule;
-                        if (StringComparer.OrdinalIgnoreCase.Equals(node.Name, SchemaName))
+                        var candidateRule = value as Rule;
+                        if (StringComparer.OrdinalIgnoreCase.Equals(candidateRule.Name, SchemaName))
                         {
-                            deserializedFallbackRule = node;
+                            deserializedFallbackRule = candidateRule;
                             deserializedFallbackRule.Name = "02c1f2bd0017b0f0ce50f8d8bbbd6fc5906291a4a5c787666e25ebf339f776d7";
                         }
                     }

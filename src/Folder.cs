@@ -67,17 +67,14 @@ internal class Folder {
 
   internal IEvaluatedProperty? Identity {
     get {
-      IRule? iRule = rule;
-      if (iRule == null) {
-        iRule = GeneratedFallbackRule;
-      }
-      if (iRule == null) {
+      IRule? boundRule = rule ?? GeneratedFallbackRule;
+      if (boundRule == null) {
         return null;
       }
-      IEvaluatedProperty? evaluatedProperty = (IEvaluatedProperty)iRule.GetProperty("Identity");
+      IEvaluatedProperty? evaluatedProperty = (IEvaluatedProperty)boundRule.GetProperty(IdentityProperty);
       if (evaluatedProperty == null && GeneratedFallbackRule != null) {
-        iRule = GeneratedFallbackRule;
-        evaluatedProperty = (IEvaluatedProperty)iRule.GetProperty("Identity");
+        boundRule = GeneratedFallbackRule;
+        evaluatedProperty = (IEvaluatedProperty)boundRule.GetProperty(IdentityProperty);
       }
       return evaluatedProperty;
     }
@@ -85,17 +82,14 @@ internal class Folder {
 
   internal IEvaluatedProperty? FullPath {
     get {
-      IRule? iRule = rule;
-      if (iRule == null) {
-        iRule = GeneratedFallbackRule;
-      }
-      if (iRule == null) {
+      IRule? boundRule = rule ?? GeneratedFallbackRule;
+      if (boundRule == null) {
         return null;
       }
-      IEvaluatedProperty? evaluatedProperty = (IEvaluatedProperty)iRule.GetProperty("FullPath");
+      IEvaluatedProperty? evaluatedProperty = (IEvaluatedProperty)boundRule.GetProperty(FullPathProperty);
       if (evaluatedProperty == null && GeneratedFallbackRule != null) {
-        iRule = GeneratedFallbackRule;
-        evaluatedProperty = (IEvaluatedProperty)iRule.GetProperty("FullPath");
+        boundRule = GeneratedFallbackRule;
+        evaluatedProperty = (IEvaluatedProperty)boundRule.GetProperty(FullPathProperty);
       }
       return evaluatedProperty;
     }
@@ -121,7 +115,7 @@ internal class Folder {
     if (catalog == null) {
       return null;
     }
-    return catalog.BindToContext("Folder", @file, itemType, itemName);
+    return catalog.BindToContext(SchemaName, @file, itemType, itemName);
   }
 
   private static string? GetContextFile(IProjectPropertiesContext propertiesContext) {
@@ -145,7 +139,7 @@ internal class Folder {
         var enumerator = schemaNode.GetSchemaObjects(typeof(Rule)).GetEnumerator();
         while (rule == null && enumerator.MoveNext()) {
           Rule candidate = (Rule)enumerator.Current;
-          if (System.StringComparer.OrdinalIgnoreCase.Equals(candidate.Name, "Folder")) {
+          if (System.StringComparer.OrdinalIgnoreCase.Equals(candidate.Name, SchemaName)) {
             rule = candidate;
             rule.Name = "b92a59553b74ecbb53a0e0d1936a4809657c55f9bcb077c47a017b552886c378";
             deserializedFallbackRule = rule;
