@@ -38,7 +38,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                     return;
                 }
 
-                MessageCentre.OutputMessage($"Telemetry: the .NET nanoFramework extension collects anonymous usage data (features used, boards and firmware versions, operation outcomes and errors) to help improve it.");
+                MessageCentre.OutputMessage("Telemetry: the .NET nanoFramework extension collects anonymous usage data (features used, boards and firmware versions, operation outcomes and errors) to help improve it.");
                 MessageCentre.OutputMessage("No file paths, project names, serial ports, serial numbers or other personal data are collected. To opt out set the environment variable NANOFRAMEWORK_TELEMETRY_OPTOUT=1 (or DO_NOT_TRACK=1) and restart Visual Studio.");
                 MessageCentre.OutputMessage("Read more at " + TelemetrySetup.NoticeUrl);
                 MessageCentre.OutputMessage(Environment.NewLine);

@@ -100,11 +100,11 @@ namespace nanoFramework.Tools.VisualStudio.Extension
         /// where it happened.
         /// </summary>
         /// <param name="ex">The exception.</param>
-        /// <param name="name">The operation that failed.</param>
-        public void Fail(Exception ex, string name)
+        /// <param name="operation">The operation that failed.</param>
+        public void Fail(Exception ex, string operation)
         {
             SetProperty("exception_type", ex?.GetType().FullName)
-                .SetProperty("operation", name)
+                .SetProperty("operation", operation)
                 .Complete("Exception", fault: true);
         }
 

@@ -152,8 +152,8 @@ namespace nanoFramework.Tools.VisualStudio.Extension
         {
             try
             {
-                FileVersionInfo fileVersion = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileVersionInfo;
-                return $@"{fileVersion.FileMajorPart}.{fileVersion.FileMinorPart}";
+                FileVersionInfo fileVersion = Process.GetCurrentProcess().MainModule.FileVersionInfo;
+                return $"{fileVersion.FileMajorPart}.{fileVersion.FileMinorPart}";
             }
             catch
             {
