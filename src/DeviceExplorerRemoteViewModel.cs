@@ -577,6 +577,11 @@ namespace nanoFramework.Tools.VisualStudio.Extension
             DeviceOperations.StateChanged -= DeviceOperations_StateChanged;
             NanoSettings.SettingChanged -= NanoSettings_SettingChanged;
 
+            if (NetworkDeviceAuthentication.TokenPrompt == PromptForTokenAsync)
+            {
+                NetworkDeviceAuthentication.TokenPrompt = null;
+            }
+
             if (_deviceExplorer is not null)
             {
                 _deviceExplorer.PropertyChanged -= DeviceExplorer_PropertyChanged;

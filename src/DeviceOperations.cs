@@ -385,15 +385,15 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                         MessageCentre.OutputMessage("Sending reboot command to " + description + ".");
                         var requestReceived = new Progress<string>(MessageCentre.InternalErrorWriteLine);
                         bool sent = device.RebootDevice(option, requestReceived);
+                        if (!sent && (isSmpDevice || option != RebootOptions.BooterToMcuboot))
+                        {
+                            telemetry.Complete("Failed");
+                            Report("Error sending reboot command to " + description + ".", isWarning: true);
+                            return Task.CompletedTask;
+                        }
+
                         if (isSmpDevice)
                         {
-                            if (!sent)
-                            {
-                                telemetry.Complete("Failed");
-                                Report("Error sending reboot command to " + description + ".", isWarning: true);
-                                return Task.CompletedTask;
-                            }
-
                             Report(description + " is rebooting. Rescan the devices if it doesn't show up again.");
                         }
 
@@ -1267,6 +1267,10 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                 catch (Exception ex)
                 {
                     telemetry.Fail(ex, operationName);
+                    if (!quiet)
+                    {
+                        Report("Error accessing " + description + ": " + ex.Message, isWarning: true);
+                    }
                 }
                 finally
                 {

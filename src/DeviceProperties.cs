@@ -93,7 +93,7 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                 if (showPropertiesWindow && await AsyncServiceProvider.GlobalProvider.GetServiceAsync(typeof(SVsUIShell)) is IVsUIShell uiShell)
                 {
                     Guid propertiesWindowGuid = s_propertiesWindowGuid;
-                    if (uiShell.FindToolWindow((uint)__VSFINDTOOLWIN.FTW_fFindFirst, ref propertiesWindowGuid, out IVsWindowFrame propertiesFrame) == VSConstants.S_OK
+                    if (uiShell.FindToolWindow((uint)__VSFINDTOOLWIN.FTW_fForceCreate, ref propertiesWindowGuid, out IVsWindowFrame propertiesFrame) == VSConstants.S_OK
                         && propertiesFrame != null)
                     {
                         // Show it docked under the Device Explorer.

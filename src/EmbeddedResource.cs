@@ -490,8 +490,8 @@ namespace nanoFramework.Tools.VisualStudio.Extension
                         var candidateRule = value as Rule;
                         if (StringComparer.OrdinalIgnoreCase.Equals(candidateRule.Name, SchemaName))
                         {
+                            candidateRule.Name = "02c1f2bd0017b0f0ce50f8d8bbbd6fc5906291a4a5c787666e25ebf339f776d7";
                             deserializedFallbackRule = candidateRule;
-                            deserializedFallbackRule.Name = "02c1f2bd0017b0f0ce50f8d8bbbd6fc5906291a4a5c787666e25ebf339f776d7";
                         }
                     }
                 }

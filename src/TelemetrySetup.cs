@@ -101,17 +101,21 @@ namespace nanoFramework.Tools.VisualStudio.Extension
         {
             IDisposable tracerProvider;
             IDisposable loggerFactory;
+            IDisposable activitySource;
 
             lock (s_lock)
             {
                 IsEnabled = false;
                 tracerProvider = s_tracerProvider;
                 loggerFactory = s_loggerFactory;
+                activitySource = s_activitySource as IDisposable;
                 s_tracerProvider = null;
                 s_loggerFactory = null;
                 s_logger = null;
                 s_activitySource = null;
             }
+
+            activitySource?.Dispose();
 
             if (tracerProvider == null && loggerFactory == null)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -60,9 +61,24 @@ namespace nanoFramework.Tools.VisualStudio.Extension.Tests
             Environment.SetEnvironmentVariable("NANOFRAMEWORK_TELEMETRY_OPTOUT", null);
             Assert.False(TelemetrySetup.Initialize(null, "1.0", "17.0"));
 
-            // back on for the other tests
+            // back on for the other tests, the source of the pipeline shut down isn't left behind
             TelemetryStartup.Initialize();
             Assert.True(ExtensionTelemetry.IsEnabled);
+            int sources = 0;
+            ActivityListener listener = new ActivityListener
+            {
+                ShouldListenTo = source =>
+                {
+                    sources += source.Name == TelemetrySetup.ActivitySourceName ? 1 : 0;
+                    return false;
+                },
+            };
+            using (listener)
+            {
+                ActivitySource.AddActivityListener(listener);
+            }
+
+            Assert.Equal(1, sources);
         }
     }
 }

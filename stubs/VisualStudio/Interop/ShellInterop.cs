@@ -227,7 +227,7 @@ namespace Microsoft.VisualStudio.Shell.Interop
     [Flags]
     public enum __VSFINDTOOLWIN
     {
-        /// <summary>Finds the first window of the slot.</summary>
-        FTW_fFindFirst = 2,
+        /// <summary>Creates the window of the slot if it doesn't exist yet.</summary>
+        FTW_fForceCreate = 2,
     }
 }
